@@ -22,22 +22,19 @@ public class ModTests : GameTest
     [Fact]
     public void FirstStartWritesTheDefaultsAndAnEditedFilesTimingsAreUsed()
     {
-        Game.StartMod<PelagusWindsModSystem>();
+        using (var first = new Singleplayer(DataFolder))
+            first.StartMod<PelagusWindsModSystem>();
         Assert.Equal(JsonConvert.SerializeObject(new PelagusWindsConfig(), Formatting.Indented), File.ReadAllText(ConfigPath));
-        Game.Dispose();
 
         var edited = JObject.Parse(File.ReadAllText(ConfigPath));
         edited["Wind"]!["StableTimeMin"] = edited["Wind"]!["StableTimeMax"] = 0;
         File.WriteAllText(ConfigPath, edited.ToString());
-        using var game = new Singleplayer(DataFolder);
-        game.StartMod<PelagusWindsModSystem>();
-        game.JoinPlayer();
-        var before = game.Client.GetWindSpeedAt(game.Client.PlayerPos);
         var clock = Stopwatch.StartNew();
-        while (clock.Elapsed.TotalSeconds < 0.5)
-            game.Tick();
+        StartAndJoin();
+        var before = ClientWind();
+        TickUntil(clock, 0.5);
 
-        Assert.NotEqual(before.X, game.Client.GetWindSpeedAt(game.Client.PlayerPos).X);
+        Assert.NotEqual(before.X, ClientWind().X);
     }
 
     [Fact]
