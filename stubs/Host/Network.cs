@@ -30,8 +30,9 @@ public class ServerNetworkChannel(string name, List<ServerPlayer> players) : ISe
 
         using var stream = new MemoryStream();
         Serializer.Serialize(stream, message);
+        var data = stream.ToArray();
         foreach (ServerPlayer player in toPlayers)
-            player.Client.Receive(name, typeof(T), stream.ToArray());
+            player.Client.Receive(name, typeof(T), data);
     }
 
     public void BroadcastPacket<T>(T message) => SendPacket(message, players.ToArray());
