@@ -76,6 +76,6 @@ public class PelagusWindsModSystem : ModSystem
         if (!Harmony.HasAnyPatches(Mod.Info.ModID))
             return;
 
-        _harmony.UnpatchAll();
+        _harmony.UnpatchAll(_harmony.Id);
     }
 }

@@ -17,6 +17,8 @@ namespace PelagusWinds.Tests;
 
 public class ModTests : GameTest
 {
+    private static void OtherModsPrefix() { }
+
     private static double Distance(Vec3d a, Vec3d b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
 
     [Fact]
@@ -137,9 +139,13 @@ public class ModTests : GameTest
         Assert.Contains("Version Pelagus - 1.20.12 || " + GameVersion.LongGameVersion, log.ToString());
         var update = AccessTools.Method(typeof(DefaultShaderUniforms), nameof(DefaultShaderUniforms.Update));
         Assert.Equal(["pelaguswinds"], Harmony.GetPatchInfo(update).Transpilers.Select(patch => patch.owner));
+        var otherMod = new Harmony("othermod");
+        otherMod.Patch(update, prefix: new HarmonyMethod(typeof(ModTests), nameof(OtherModsPrefix)));
 
         Game.Dispose();
 
         Assert.False(Harmony.HasAnyPatches("pelaguswinds"));
+        Assert.True(Harmony.HasAnyPatches("othermod"));
+        otherMod.UnpatchAll(otherMod.Id);
     }
 }
