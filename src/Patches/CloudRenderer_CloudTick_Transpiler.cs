@@ -55,10 +55,10 @@ namespace PelagusWinds.Patches
             LocalBuilder lenMul5Var = ilGenerator.DeclareLocal(typeof(float)); // Represents len * 5f
             LocalBuilder resultXVar = ilGenerator.DeclareLocal(typeof(float)); // Represents newVec.X * len * 3f
             LocalBuilder resultYVar = ilGenerator.DeclareLocal(typeof(float)); // Represents newVec.Y * len * 3f
-            LocalBuilder lenMult3Var = ilGenerator.DeclareLocal(typeof(float)); // Represents len * 3f
+            LocalBuilder lenMul3Var = ilGenerator.DeclareLocal(typeof(float)); // Represents len * 3f
 
             // Create a new local variable for Vec2f
-            LocalBuilder tempResult = ilGenerator.DeclareLocal(typeof(Vec2f));
+            LocalBuilder cloudDirectionVar = ilGenerator.DeclareLocal(typeof(Vec2f));
 
             // Get the type of the CloudRenderer
             Type cloudRendererType = original.DeclaringType;
@@ -71,7 +71,7 @@ namespace PelagusWinds.Patches
             FieldInfo cloudSpeedZField = AccessTools.Field(cloudRendererType, "cloudSpeedZ");
 
             // Get the method information
-            MethodInfo randomizeDirectionMethod = AccessTools.Property(typeof(CloudDirectionRandomizer), "CloudDirection").GetGetMethod();
+            MethodInfo cloudDirectionGetter = AccessTools.Property(typeof(CloudDirectionRandomizer), "CloudDirection").GetGetMethod();
             MethodInfo nextDoubleMethod = AccessTools.Method(typeof(Random), "NextDouble");
             MethodInfo sqrtMethod = AccessTools.Method(typeof(Math), "Sqrt", new[] { typeof(double) });
             FieldInfo windSpeedClientField = AccessTools.Field(typeof(GlobalConstants), "CurrentSurfaceWindSpeedClient");
@@ -84,9 +84,9 @@ namespace PelagusWinds.Patches
             List<CodeInstruction> newInstructions = new List<CodeInstruction>
             {
                 // Get the current cloud direction
-                new CodeInstruction(OpCodes.Call, randomizeDirectionMethod),
+                new CodeInstruction(OpCodes.Call, cloudDirectionGetter),
                 // Store the result in a variable
-                new CodeInstruction(OpCodes.Stloc, tempResult)
+                new CodeInstruction(OpCodes.Stloc, cloudDirectionVar)
             };
 
             // Add the new instructions at the beginning of the method
@@ -132,7 +132,7 @@ namespace PelagusWinds.Patches
                             new CodeInstruction(OpCodes.Stloc, lenMul5Var),
                             new CodeInstruction(OpCodes.Ldarg_0), // Load the 'this' object
                             // Load the stored cloud direction
-                            new CodeInstruction(OpCodes.Ldloc, tempResult),
+                            new CodeInstruction(OpCodes.Ldloc, cloudDirectionVar),
                             new CodeInstruction(OpCodes.Ldfld, xField), // X
                             new CodeInstruction(OpCodes.Ldloc, lenMul5Var),
                             new CodeInstruction(OpCodes.Mul),
@@ -185,7 +185,7 @@ namespace PelagusWinds.Patches
                         {
                             new CodeInstruction(OpCodes.Ldarg_0), // Load the 'this' object
                             // Load the stored cloud direction
-                            new CodeInstruction(OpCodes.Ldloc, tempResult),
+                            new CodeInstruction(OpCodes.Ldloc, cloudDirectionVar),
                             new CodeInstruction(OpCodes.Ldfld, yField), // Y
                             new CodeInstruction(OpCodes.Ldloc, lenMul5Var),
                             new CodeInstruction(OpCodes.Mul),
@@ -248,21 +248,21 @@ namespace PelagusWinds.Patches
                             new CodeInstruction(OpCodes.Call, sqrtMethod),
                             new CodeInstruction(OpCodes.Conv_R4),
                             new CodeInstruction(OpCodes.Mul),
-                            new CodeInstruction(OpCodes.Stloc, lenMult3Var),
+                            new CodeInstruction(OpCodes.Stloc, lenMul3Var),
 
                             // Load the stored cloud direction
-                            new CodeInstruction(OpCodes.Ldloc, tempResult),
+                            new CodeInstruction(OpCodes.Ldloc, cloudDirectionVar),
 
                             // Calculate newVec.X * len
                             new CodeInstruction(OpCodes.Ldfld, xField), // newVec.X
-                            new CodeInstruction(OpCodes.Ldloc, lenMult3Var),
+                            new CodeInstruction(OpCodes.Ldloc, lenMul3Var),
                             new CodeInstruction(OpCodes.Mul),
                             new CodeInstruction(OpCodes.Stloc, resultXVar),
 
                             // Calculate newVec.Y * len
-                            new CodeInstruction(OpCodes.Ldloc, tempResult),
+                            new CodeInstruction(OpCodes.Ldloc, cloudDirectionVar),
                             new CodeInstruction(OpCodes.Ldfld, yField), // newVec.Y
-                            new CodeInstruction(OpCodes.Ldloc, lenMult3Var),
+                            new CodeInstruction(OpCodes.Ldloc, lenMul3Var),
                             new CodeInstruction(OpCodes.Mul),
                             new CodeInstruction(OpCodes.Stloc, resultYVar),
 
