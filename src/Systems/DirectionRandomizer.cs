@@ -17,7 +17,7 @@ public abstract class DirectionRandomizer<TMessage> where TMessage : IDirectionM
     protected IServerNetworkChannel serverChannel;
     protected IClientNetworkChannel clientChannel;
     
-    protected DateTime sinceLastChange = DateTime.Now;
+    protected DateTime lastChangeTime = DateTime.Now;
     protected Vec2f currentDirection = new(1f, 0f);
     protected Vec2f oldDirection = new(0f, 0f);
     protected Vec2f targetDirection = new(0f, 0f);
@@ -63,14 +63,14 @@ public abstract class DirectionRandomizer<TMessage> where TMessage : IDirectionM
     protected virtual void OnGameTick(float dt)
     {
         var currentTime = DateTime.Now;
-        var elapsedTime = currentTime - sinceLastChange;
+        var elapsedTime = currentTime - lastChangeTime;
 
         if (isChanging)
         {
             if (elapsedTime >= changeDuration)
             {
                 isChanging = false;
-                sinceLastChange = currentTime;
+                lastChangeTime = currentTime;
                 if (clientApi is { } && clientEventListener != 0)
                 {
                     clientApi.Event.UnregisterGameTickListener(clientEventListener);
@@ -87,7 +87,7 @@ public abstract class DirectionRandomizer<TMessage> where TMessage : IDirectionM
             isChanging = true;
             UpdateDirection();
             BroadcastUpdate();
-            sinceLastChange = currentTime;
+            lastChangeTime = currentTime;
         }
     }
 
@@ -129,7 +129,7 @@ public abstract class DirectionRandomizer<TMessage> where TMessage : IDirectionM
     protected virtual void OnMessageReceived(TMessage message)
     {
         if (isChanging != message.isChanging)
-            sinceLastChange = DateTime.Now;
+            lastChangeTime = DateTime.Now;
 
         isChanging = message.isChanging;
         changeDuration = message.changeDuration;
